@@ -35,6 +35,16 @@ namespace Jalvonex.Utilities.Example
                     Console.WriteLine("GetXAML(" + name + "): none");
                 }
             }
+
+            Manager carrierManager          = new Manager(args[1]);
+            Console.WriteLine("Carrier IsInitSuccessful: " + carrierManager.IsInitSuccessful);
+
+            for (int i = 2; i < args.Length; i++)
+            {
+                string name                 = args[i];
+                Console.WriteLine("Carrier GetLocaleString(" + name + "): " + carrierManager.GetLocaleString(name));
+                Console.WriteLine("Carrier GetCarrierImage(" + name + "): " + (carrierManager.GetCarrierImage(name) ?? "none"));
+            }
         }
     }
 }

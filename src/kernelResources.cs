@@ -48,7 +48,7 @@ namespace Jalvonex.Utilities
             if(rCarrier.Equals(string.Empty))
                 rCarrier = "generic";
             carrier = rCarrier;
-            InitializeWWANResources(@"carriers\" + rCarrier);
+            InitializeWWANResources(Path.Combine("carriers", rCarrier));
         }
 
         //
@@ -106,10 +106,10 @@ namespace Jalvonex.Utilities
         {
             currentLocale[0]                = languageTag;
             currentLocale[1]                = countryTag;
-            Boolean bSuccess = ParseLocaleXmlFile(rResourcePath + @"\Resources." + languageTag + "-" + countryTag + ".xml");
+            Boolean bSuccess = ParseLocaleXmlFile(Path.Combine(rResourcePath, "Resources." + languageTag + "-" + countryTag + ".xml"));
             if(!bSuccess)
             {
-                bSuccess = ParseLocaleXmlFile(rResourcePath + @"\Resources." + @"en-US.xml");
+                bSuccess = ParseLocaleXmlFile(Path.Combine(rResourcePath, "Resources." + @"en-US.xml"));
             }
             if(bSuccess)
             {

@@ -79,6 +79,27 @@ namespace Jalvonex.Utilities.Tests
             Assert.Equal("<TextBlock Text=\"Conectar\" />", ReadXAML(reader));
         }
 
+        // the example's generic carrier has no Resources.es-ES.xml
+        [Fact]
+        public void CarrierStartFallsBackToEnglishUS()
+        {
+            new Manager(0);
+            Manager carrier                 = new Manager("");
+
+            Assert.True(carrier.IsInitSuccessful);
+            Assert.Equal("Generic Mobile", carrier.GetLocaleString("carrier"));
+            Assert.Equal(InFolder(Path.Combine("carriers", "generic"), "carrier.png"), carrier.GetCarrierImage("carrier.png"));
+        }
+
+        [Fact]
+        public void UnknownCarrierOrImageFails()
+        {
+            new Manager(0);
+
+            Assert.False(new Manager("no_such_carrier").IsInitSuccessful);
+            Assert.Null(new Manager("generic").GetCarrierImage("no_such.png"));
+        }
+
         // fr: an unknown language gives the default language; en_GB: a known language without
         // that region gives its first listed region
         [Theory]
