@@ -393,7 +393,7 @@ namespace Jalvonex.Utilities
         //
         public string GetHtml(string tag)
         {
-            if (fileNames["html"].ContainsKey(tag))
+            if (fileNames.ContainsKey("html") && fileNames["html"].ContainsKey(tag))
             {
                 return fileNames["html"][tag];
             }
@@ -402,7 +402,7 @@ namespace Jalvonex.Utilities
 
         public string GetImage(string tag)
         {
-            if (fileNames["image"].ContainsKey(tag))
+            if (fileNames.ContainsKey("image") && fileNames["image"].ContainsKey(tag))
             {
                 return fileNames["image"][tag];
             }
@@ -411,7 +411,7 @@ namespace Jalvonex.Utilities
 
         public string GetCarrierImage(string tag)
         {
-            if (fileNames.Count > 0)
+            if (fileNames.ContainsKey(carrier))
             {
                 if (fileNames[carrier].ContainsKey(tag))
                 {
@@ -428,7 +428,7 @@ namespace Jalvonex.Utilities
 
         public XmlTextReader GetXAML(string tag, Boolean bFilename)
         {
-            if(!bFilename || fileNames["xaml"].ContainsKey(tag))
+            if(!bFilename || (fileNames.ContainsKey("xaml") && fileNames["xaml"].ContainsKey(tag)))
             {
                 string xamlStream               = "";
                 // Tag is file name...

@@ -59,6 +59,7 @@ namespace Jalvonex.Utilities.Tests
             Assert.Equal("", manager.GetHtml("logo.png"));
             Assert.Equal("", manager.GetImage("help.html"));
             Assert.Null(manager.GetXAML("no_such.xaml"));
+            Assert.Null(manager.GetCarrierImage("logo.png"));
         }
 
         [Fact]
@@ -97,7 +98,12 @@ namespace Jalvonex.Utilities.Tests
             new Manager(0);
 
             Assert.False(new Manager("no_such_carrier").IsInitSuccessful);
-            Assert.Null(new Manager("generic").GetCarrierImage("no_such.png"));
+            Manager carrier                 = new Manager("generic");
+            Assert.Null(carrier.GetCarrierImage("no_such.png"));
+            // a carrier start indexes no html, image or xaml folder
+            Assert.Equal("", carrier.GetHtml("help.html"));
+            Assert.Equal("", carrier.GetImage("logo.png"));
+            Assert.Null(carrier.GetXAML("page.xaml"));
         }
 
         // fr: an unknown language gives the default language; en_GB: a known language without
