@@ -69,7 +69,7 @@ namespace Jalvonex.Utilities
             defaultLanguages.Add(new List<string>());
             defaultLanguages.Add(new List<string>());
             // get user default locale
-            string locale                   = CultureInfo.GetCultureInfo((int)GetSystemDefaultLangID()).ToString();
+            string locale                   = CultureInfo.GetCultureInfo(GetSystemDefaultLangID()).ToString();
             char[] charsToTrim              = { '-' };
             string [] localeAray            = { "", "" };
             localeAray                      = locale.Split(charsToTrim, 2);
@@ -97,7 +97,7 @@ namespace Jalvonex.Utilities
             string [] localeAray            = { "", "" };
 
             // get user default locale
-            locale                          = CultureInfo.GetCultureInfo((int)GetSystemDefaultLangID()).ToString();
+            locale                          = CultureInfo.GetCultureInfo(GetSystemDefaultLangID()).ToString();
             localeAray                      = locale.Split(charsToTrim, 2);
             isInitSuccessful                = InitLocaleResources(localeAray[0], localeAray[1], rResourcePath);
         }
