@@ -254,8 +254,8 @@ namespace Jalvonex.Utilities
 
         private Boolean ParseLocaleXmlFile(String location)
         {
-            FileInfo nodeReader                     = new FileInfo(location);
-            if (nodeReader.Exists)
+            FileInfo fileInfo                       = new FileInfo(location);
+            if (fileInfo.Exists)
             {
                 XmlTextReader textReader = new XmlTextReader(location);
                 if (textReader != null)
@@ -289,8 +289,8 @@ namespace Jalvonex.Utilities
         {
             string language                         = null;
 
-            FileInfo nodeReader                     = new FileInfo(location);
-            if (nodeReader.Exists)
+            FileInfo fileInfo                       = new FileInfo(location);
+            if (fileInfo.Exists)
             {
                 XmlTextReader textReader = new XmlTextReader(location);
                 if (textReader != null)
@@ -451,10 +451,10 @@ namespace Jalvonex.Utilities
 
                 for(int i = 0; i < matches.Count; i++)
                 {
-                    string imageTag             = matches[i].Value;
+                    string fullTag              = matches[i].Value;
                     // get tag from the full tag by removing the prefix "res_" and suffix "_man"
                    
-                    string tagPart              = imageTag.Substring(4, imageTag.Length - 8);
+                    string tagPart              = fullTag.Substring(4, fullTag.Length - 8);
                     if (tagPart.Length != 0)
                     {
                         string tempImage            = GetImage(tagPart);
@@ -462,15 +462,15 @@ namespace Jalvonex.Utilities
                         string tempDLL              = GetDLLString(tagPart);
                         if (tempImage.Length > 0)
                         {
-                            xamlStream              = xamlStream.Replace(imageTag, tempImage);
+                            xamlStream              = xamlStream.Replace(fullTag, tempImage);
                         }
                         else if (tempLocale.Length > 0)
                         {
-                            xamlStream              = xamlStream.Replace(imageTag, tempLocale);
+                            xamlStream              = xamlStream.Replace(fullTag, tempLocale);
                         }
                         else if (tempDLL.Length > 0)
                         {
-                            xamlStream              = xamlStream.Replace(imageTag, tempDLL);
+                            xamlStream              = xamlStream.Replace(fullTag, tempDLL);
                         }
                     }
                 }
