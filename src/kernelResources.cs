@@ -143,12 +143,7 @@ namespace Jalvonex.Utilities
                     dictionaryFile.Add(f.Name, f.FullName);
                 }
 
-                Dictionary<string, string> tempDictionary = new Dictionary<string, string>();
-                foreach(KeyValuePair<string, string> item in dictionaryFile)
-                {
-                    tempDictionary.Add(item.Key, item.Value);
-                }
-                fileNames.Add(carrier, tempDictionary);
+                fileNames.Add(carrier, dictionaryFile);
                 return true;
             }
 
